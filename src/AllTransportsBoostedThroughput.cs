@@ -148,7 +148,7 @@ public sealed class AllTransportsBoostedThroughput : DataOnlyMod {
             // Reduce the number of ProductAtWaypoint objects being processed.
             // Keep MaxQuantityPerTransportedProduct constant so hopper lane capacity stays the same.
             // Proportionally increase ThroughputPerTick and ThroughputPer60 to reflect the reduced spacing.
-            bool spacingChanged = TryBoostProductSpacingWaypoints(transport, multiplier, out int oldWp, out int effectiveInterval);
+            bool spacingChanged = TryBoostProductSpacingWaypoints(transport, multiplier, out int oldSpacing, out int effectiveInterval);
             if (!spacingChanged) {
                 yield return $"{transport.Id} => unchanged, ProductSpacingWaypoints unavailable";
                 continue;
@@ -162,7 +162,7 @@ public sealed class AllTransportsBoostedThroughput : DataOnlyMod {
             ThroughputPerTickField.SetValue(transport, effectiveThroughputPerTick);
             ThroughputPer60Field.SetValue(transport, effectiveThroughputPer60);
 
-            yield return $"{transport.Id} => throughputPer60 {oldThroughputPer60} -> {effectiveThroughputPer60}, ProductSpacingWaypoints {oldWp} -> {effectiveInterval}, MaxQuantityPerTransportedProduct stays {oldMaxQuantity}";
+            yield return $"{transport.Id} => throughputPer60 {oldThroughputPer60} -> {effectiveThroughputPer60}, ProductSpacingWaypoints {oldSpacing} -> {effectiveInterval}, MaxQuantityPerTransportedProduct stays {oldMaxQuantity}";
         }
     }
 
