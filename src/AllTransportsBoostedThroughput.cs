@@ -148,8 +148,7 @@ public sealed class AllTransportsBoostedThroughput : DataOnlyMod {
             // Reduce the number of ProductAtWaypoint objects being processed.
             // Keep MaxQuantityPerTransportedProduct constant so hopper lane capacity stays the same.
             // Proportionally increase ThroughputPerTick and ThroughputPer60 to reflect the reduced spacing.
-            bool spacingChanged = TryBoostProductSpacingWaypoints(transport, multiplier, out int oldSpacing, out int effectiveInterval);
-            if (!spacingChanged) {
+            if (!TryBoostProductSpacingWaypoints(transport, multiplier, out int oldSpacing, out int effectiveInterval)) {
                 yield return $"{transport.Id} => unchanged, ProductSpacingWaypoints unavailable";
                 continue;
             }
